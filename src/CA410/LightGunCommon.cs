@@ -356,8 +356,9 @@ namespace CA410
                     // The enum is taken from value.Value, so a null value throws on the worker
                     // thread.
                     bool res = Instance.CreateLightGun((LightGunEnum)value.Value, LightGunStatus);
-                    // CurrentDispatcher is taken on the worker thread, not the UI thread.
-                    System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(() =>
+                    // Runs at once on this thread, as its own dispatcher's Invoke does under WPF (under
+                    // Mono that Invoke never returns).
+                    new System.Action(() =>
                     {
                         Connect = res;
                         if (Connect)
@@ -365,7 +366,7 @@ namespace CA410
                         else
                             LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
                         Isfinish = true;
-                    }));
+                    }).Invoke();
                 });
                 // Raised straight away, before the connect has finished.
                 RaisePropertyChanged("SelectlightGun");
@@ -454,7 +455,7 @@ namespace CA410
                             // Unlike SelectlightGun, this reconnect runs in the command's own
                             // thread and blocks it until Init returns.
                             bool res = Instance.CreateLightGun((LightGunEnum)SelectlightGun.Value, LightGunStatus);
-                            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(() =>
+                            new System.Action(() =>
                             {
                                 Connect = res;
                                 if (Connect)
@@ -462,7 +463,7 @@ namespace CA410
                                 else
                                     LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
                                 Isfinish = true;
-                            }));
+                            }).Invoke();
                             return;
                         }
                         catch (Exception)

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Configuration;
 using ProtocalLibComomon;
-using Common.ImageQuality;
+using CommonData = Common.ImageQuality.CommonData;
 
 namespace LightGun
 {

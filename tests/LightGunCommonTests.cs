@@ -1,0 +1,213 @@
+using CA410;
+using Common.ImageQuality.Enum;
+using Common.Params;
+using LangStrResource;
+using LightGun;
+using ProtocalLibComomon;
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+// LightGunCommon and the meters are singletons: the tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs of LightGunCommon, as a host uses it, with the probe stand-ins measuring METER_XYZ.
+    /// </summary>
+    public class LightGunCommonTests : IDisposable
+    {
+        /// <summary>
+        /// The light the meters measure: the caller's METER_XYZ, or this one.
+        /// </summary>
+        public static readonly string Light = Environment.GetEnvironmentVariable("METER_XYZ") ?? "41.24,21.26,1.93";
+
+        protected readonly LightGunCommon common = LightGunCommon.Instance;
+
+        public LightGunCommonTests()
+        {
+            Environment.SetEnvironmentVariable("METER_XYZ", Light);
+            ConstValue.Instance.IsShowLightGunSwitchHz = true;
+            common.ReturnChangeHz = null;
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("METER_XYZ", Light);
+            common.CloseLightGun.Execute(null);
+            ModeBase.SwitchLanguage("zh-CN");
+        }
+
+        protected static double[] Expected()
+        {
+            var xyz = Light.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var sum = xyz.Sum();
+            return new[] { xyz[0] / sum, xyz[1] / sum, xyz[1], xyz[0], xyz[1], xyz[2] };
+        }
+
+        protected void Select(LightGunEnum gun)
+        {
+            common.SelectlightGun = common.LightGunItemSource.First(item => (LightGunEnum)item.Value == gun);
+            WaitFor(() => common.Isfinish);
+        }
+
+        protected static void WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < milliseconds)
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void SelectingAMeterConnectsItAt60Hz()
+        {
+            Select(LightGunEnum.CA410);
+
+            Assert.True(common.Connect);
+            Assert.Equal("已连接", common.LightStatusText);
+            Assert.Equal(60, common.SelectSwitchHz.Value);
+            Assert.True(CA410Common.Instance.IsConnected);
+        }
+
+        [Fact]
+        public void ConnectingWithNoMeterAttachedFails()
+        {
+            Environment.SetEnvironmentVariable("METER_XYZ", null);
+
+            Select(LightGunEnum.CS150);
+
+            Assert.False(common.Connect);
+            Assert.Equal("连接失败，请重连", common.LightStatusText);
+        }
+
+        [Theory]
+        [InlineData(LightGunEnum.CA410)]
+        [InlineData(LightGunEnum.CS150)]
+        public void ReadGivesxyLv(LightGunEnum gun)
+        {
+            Select(gun);
+
+            Assert.True(common.LightGunCommand.Read(out var value));
+            var expected = Expected();
+            Assert.Equal(expected[0], value.Item1, 6);
+            Assert.Equal(expected[1], value.Item2, 6);
+            Assert.Equal(expected[2], value.Item3, 6);
+        }
+
+        [Fact]
+        public void ReadXYZGivesXYZOnTheCA410AndIsUnsupportedOnTheCS150()
+        {
+            Select(LightGunEnum.CA410);
+            Assert.True(common.LightGunCommand.ReadXYZ(out var value));
+            var expected = Expected();
+            Assert.Equal(Tuple.Create(expected[3], expected[4], expected[5]), value);
+
+            Select(LightGunEnum.CS150);
+            Assert.False(common.LightGunCommand.ReadXYZ(out value));
+            Assert.Null(value);
+        }
+
+        [Theory]
+        [InlineData(LightGunEnum.CA410)]
+        [InlineData(LightGunEnum.CS150)]
+        public void SelectingAFrequencySwitchesIt(LightGunEnum gun)
+        {
+            Select(gun);
+            var handedBack = new System.Collections.Generic.List<object>();
+            common.ReturnChangeHz = item => handedBack.Add(item.Value);
+
+            common.SelectSwitchHz = common.SwitchHz_Itemsource.First(item => item.Value.Equals(50));
+            common.SelectSwitchHz = common.SwitchHz_Itemsource.First(item => item.Value.Equals(360));
+
+            Assert.Equal(new object[] { 50 }, handedBack);
+        }
+
+        [Fact]
+        public void CloseLightGunDisconnects()
+        {
+            Select(LightGunEnum.CA410);
+
+            common.CloseLightGun.Execute(null);
+
+            Assert.False(common.Connect);
+            Assert.Equal("未连接", common.LightStatusText);
+            Assert.False(CA410Common.Instance.IsConnected);
+
+            common.LightStatusText = "";
+            common.CloseLightGun.Execute(null);
+            Assert.Equal("未连接", common.LightStatusText);
+        }
+
+        [Fact]
+        public void ALostCA410IsNoticedByItsWatcherAndReconnects()
+        {
+            Select(LightGunEnum.CA410);
+
+            Environment.SetEnvironmentVariable("METER_XYZ", null);
+            WaitFor(() => !CA410Common.Instance.IsConnected);
+            Assert.Equal("断开连接，请重连", common.LightStatusText);
+            Assert.False(common.Connect);
+
+            Environment.SetEnvironmentVariable("METER_XYZ", Light);
+            common.ResetLightGun.Execute(null);
+            Assert.Equal("已连接", common.LightStatusText);
+            Assert.True(common.LightGunCommand.Read(out _));
+        }
+
+        [Fact]
+        public void ALostCS150IsNoticedByItsNextReadAndReconnects()
+        {
+            Select(LightGunEnum.CS150);
+
+            Environment.SetEnvironmentVariable("METER_XYZ", null);
+            Assert.False(common.LightGunCommand.Read(out _));
+            Assert.Equal("断开连接，请重连", common.LightStatusText);
+            Assert.False(((ILingtGunable)common.LightGunCommand).IsConnected);
+
+            Environment.SetEnvironmentVariable("METER_XYZ", Light);
+            common.ResetLightGun.Execute(null);
+            Assert.Equal("已连接", common.LightStatusText);
+            Assert.True(common.LightGunCommand.Read(out _));
+        }
+
+        [Fact]
+        public void ResetLightGunWithNoMeterChosenAsksForOne()
+        {
+            // A host's view model before any meter is chosen.
+            var fresh = (LightGunCommon)Activator.CreateInstance(typeof(LightGunCommon), true);
+
+            fresh.ResetLightGun.Execute(null);
+
+            Assert.Equal("请选择要连接的光枪...", fresh.LightStatusText);
+            Assert.False(fresh.Connect);
+        }
+
+        [Fact]
+        public void SelectingAnotherMeterClosesTheFirst()
+        {
+            Select(LightGunEnum.CA410);
+
+            Select(LightGunEnum.CS150);
+
+            Assert.False(CA410Common.Instance.IsConnected);
+            Assert.True(CS150Common.Instance.IsConnected);
+            Assert.Same(CS150Common.Instance, common.LightGunCommand);
+        }
+
+        [Fact]
+        public void SwitchingTheLanguageClearsTheStatusAndTranslatesIt()
+        {
+            Select(LightGunEnum.CA410);
+
+            ModeBase.SwitchLanguage("en");
+            Assert.Equal("", common.LightStatusText);
+
+            common.CloseLightGun.Execute(null);
+            Assert.Equal("Not connected", common.LightStatusText);
+        }
+    }
+}
