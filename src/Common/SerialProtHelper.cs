@@ -59,8 +59,12 @@ namespace CoreHelper.SerialPortProgram
                 }
                 catch (Exception)
                 {
-                    // The device has gone, or the port was closed: the port is closed, so that the
-                    // next write fails.
+                    count = 0;
+                }
+                // Nothing read without a timeout: the device has gone (a hung-up port reads 0), or
+                // the port was closed. The port is closed, so that the next write fails.
+                if (count == 0)
+                {
                     if (port == SerialPort)
                         ClosePort();
                     return;
