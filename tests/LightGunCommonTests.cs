@@ -1,67 +1,19 @@
 using CA410;
 using Common.ImageQuality.Enum;
-using Common.Params;
 using LangStrResource;
 using LightGun;
 using ProtocalLibComomon;
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using Xunit;
-
-// LightGunCommon and the meters are singletons: the tests run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
     /// <summary>
     /// The jobs of LightGunCommon, as a host uses it, with the probe stand-ins measuring METER_XYZ.
     /// </summary>
-    public class LightGunCommonTests : IDisposable
+    public class LightGunCommonTests : HostTest
     {
-        /// <summary>
-        /// The light the meters measure: the caller's METER_XYZ, or this one.
-        /// </summary>
-        public static readonly string Light = Environment.GetEnvironmentVariable("METER_XYZ") ?? "41.24,21.26,1.93";
-
-        protected readonly LightGunCommon common = LightGunCommon.Instance;
-
-        public LightGunCommonTests()
-        {
-            Environment.SetEnvironmentVariable("METER_XYZ", Light);
-            ConstValue.Instance.IsShowLightGunSwitchHz = true;
-            common.ReturnChangeHz = null;
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("METER_XYZ", Light);
-            common.CloseLightGun.Execute(null);
-            ModeBase.SwitchLanguage("zh-CN");
-        }
-
-        protected static double[] Expected()
-        {
-            var xyz = Light.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            var sum = xyz.Sum();
-            return new[] { xyz[0] / sum, xyz[1] / sum, xyz[1], xyz[0], xyz[1], xyz[2] };
-        }
-
-        protected void Select(LightGunEnum gun)
-        {
-            common.SelectlightGun = common.LightGunItemSource.First(item => (LightGunEnum)item.Value == gun);
-            WaitFor(() => common.Isfinish);
-        }
-
-        protected static void WaitFor(Func<bool> condition, int milliseconds = 10000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < milliseconds)
-                Thread.Sleep(20);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void SelectingAMeterConnectsItAt60Hz()
         {
