@@ -41,11 +41,16 @@ namespace Tests
             ModeBase.SwitchLanguage("zh-CN");
         }
 
-        protected static double[] Expected()
+        /// <summary>
+        /// Asserts that value is what the meters measure of Light: X, Y, Z, or else x, y, Lv.
+        /// </summary>
+        protected static void AssertMeasured(Tuple<double, double, double> value, bool tristimulus)
         {
             var xyz = Light.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            var sum = xyz.Sum();
-            return new[] { xyz[0] / sum, xyz[1] / sum, xyz[1], xyz[0], xyz[1], xyz[2] };
+            var expected = tristimulus ? xyz : new[] { xyz[0] / xyz.Sum(), xyz[1] / xyz.Sum(), xyz[1] };
+            Assert.Equal(expected[0], value.Item1, 6);
+            Assert.Equal(expected[1], value.Item2, 6);
+            Assert.Equal(expected[2], value.Item3, 6);
         }
 
         protected void Select(LightGunEnum gun)

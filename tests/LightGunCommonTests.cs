@@ -44,10 +44,7 @@ namespace Tests
             Select(gun);
 
             Assert.True(common.LightGunCommand.Read(out var value));
-            var expected = Expected();
-            Assert.Equal(expected[0], value.Item1, 6);
-            Assert.Equal(expected[1], value.Item2, 6);
-            Assert.Equal(expected[2], value.Item3, 6);
+            AssertMeasured(value, false);
         }
 
         [Fact]
@@ -55,8 +52,7 @@ namespace Tests
         {
             Select(LightGunEnum.CA410);
             Assert.True(common.LightGunCommand.ReadXYZ(out var value));
-            var expected = Expected();
-            Assert.Equal(Tuple.Create(expected[3], expected[4], expected[5]), value);
+            AssertMeasured(value, true);
 
             Select(LightGunEnum.CS150);
             Assert.False(common.LightGunCommand.ReadXYZ(out value));

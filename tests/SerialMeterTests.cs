@@ -35,10 +35,7 @@ namespace Tests
             Assert.Equal("已连接", common.LightStatusText);
 
             Assert.True(common.LightGunCommand.Read(out var value));
-            var expected = Expected();
-            Assert.Equal(expected[0], value.Item1, 6);
-            Assert.Equal(expected[1], value.Item2, 6);
-            Assert.Equal(expected[2], value.Item3, 6);
+            AssertMeasured(value, false);
         }
 
         [Fact]
@@ -46,10 +43,7 @@ namespace Tests
         {
             Select(LightGunEnum.PR740);
             Assert.True(common.LightGunCommand.ReadXYZ(out var value));
-            var expected = Expected();
-            Assert.Equal(expected[3], value.Item1, 6);
-            Assert.Equal(expected[4], value.Item2, 6);
-            Assert.Equal(expected[5], value.Item3, 6);
+            AssertMeasured(value, true);
 
             Select(LightGunEnum.CS2000);
             Assert.False(common.LightGunCommand.ReadXYZ(out _));
