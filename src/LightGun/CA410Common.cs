@@ -67,8 +67,6 @@ namespace LightGun
             // device.
             if (err == 299)
                 return false;
-            // Set before the watcher starts, since its loop ends as soon as this is false.
-            IsConnected = true;
 
             err = objCa200.get_SingleCa(ref objCa);
 
@@ -93,6 +91,8 @@ namespace LightGun
             if ((iZeroCalStatus == 1) || (iZeroCalStatus == 0))
                 objCa.CalZero();
 
+            // Set before the watcher starts, since its loop ends as soon as this is false.
+            IsConnected = true;
             // Polls once a second until IsConnected is cleared, here or by Read, ReadXYZ or Close.
             Task.Run(() =>
             {
@@ -103,7 +103,7 @@ namespace LightGun
                     {
                         var value = CheckConnectStatus();
                         // A lost connection notifies subscribers with false before disconnecting;
-                        // an exception ends the loop without notifying.
+                        // an exception notifies them and ends the loop.
                         if (value != 0)
                         {
                             this.IsConnectedAction?.Invoke(false);
@@ -115,6 +115,8 @@ namespace LightGun
                     }
                     catch (Exception ex)
                     {
+                        this.IsConnectedAction?.Invoke(false);
+                        IsConnected = false;
                         break;
                     }
                     System.Threading.Thread.Sleep(1000);
@@ -175,6 +177,7 @@ namespace LightGun
                     if(measureResult != 0)
                     {
                         //测量失败
+                        return false;
                     }
                     int Count = 0;
                     int dataID = 0;
@@ -234,7 +237,8 @@ namespace LightGun
 
                 for (int i = 0; i < CommonData.ImageQualityConstConfigValue.Instance.LightGunRetryTimes; i++)
                 {
-                    objCa.Measure();
+                    if (objCa.Measure() != 0)
+                        return false;
                     objProbe.get_X(ref X);
                     objProbe.get_Y(ref Y);
                     objProbe.get_Z(ref Z);
