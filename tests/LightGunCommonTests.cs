@@ -23,6 +23,12 @@ namespace Tests
             Assert.Equal("已连接", common.LightStatusText);
             Assert.Equal(60, common.SelectSwitchHz.Value);
             Assert.True(CA410Common.Instance.IsConnected);
+
+            // Reconnecting a connected meter keeps it connected.
+            common.ResetLightGun.Execute(null);
+            WaitFor(() => common.Isfinish);
+            Assert.True(common.Connect);
+            Assert.Equal("已连接", common.LightStatusText);
         }
 
         [Fact]
@@ -102,6 +108,7 @@ namespace Tests
 
             Environment.SetEnvironmentVariable("METER_XYZ", Light);
             common.ResetLightGun.Execute(null);
+            WaitFor(() => common.Isfinish);
             Assert.Equal("已连接", common.LightStatusText);
             Assert.True(common.LightGunCommand.Read(out _));
         }
@@ -118,6 +125,7 @@ namespace Tests
 
             Environment.SetEnvironmentVariable("METER_XYZ", Light);
             common.ResetLightGun.Execute(null);
+            WaitFor(() => common.Isfinish);
             Assert.Equal("已连接", common.LightStatusText);
             Assert.True(common.LightGunCommand.Read(out _));
         }

@@ -103,6 +103,10 @@ namespace Tests
             Assert.Equal("断开连接，请重连", common.LightStatusText);
             Assert.False(PR740Common.Instance.IsConnected);
 
+            // The reconnect runs in the background, so the command returns while it waits.
+            common.ResetLightGun.Execute(null);
+            Assert.Equal("正在重连，请稍后...", common.LightStatusText);
+            Assert.False(common.Isfinish);
             WaitFor(() =>
             {
                 common.ResetLightGun.Execute(null);

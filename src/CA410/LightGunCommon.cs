@@ -139,7 +139,7 @@ namespace CA410
                                 return true;
                             }
                         }
-                        return false;
+                        return light.IsConnected;
                     case LightGunEnum.Spyder:
                         return false;
                     case LightGunEnum.CS150:
@@ -168,7 +168,7 @@ namespace CA410
                                 return true;
                             }
                         }
-                        return false;
+                        return light1.IsConnected;
                     case LightGunEnum.CS2000:
                         if (LightGunCommand == null)
                             LightGunCommand = CS2000Common.Instance;
@@ -195,7 +195,7 @@ namespace CA410
                                 return true;
                             }
                         }
-                        return false;
+                        return light2.IsConnected;
                     case LightGunEnum.PR740:
                         if (LightGunCommand == null)
                             LightGunCommand = PR740Common.Instance;
@@ -222,7 +222,7 @@ namespace CA410
                                 return true;
                             }
                         }
-                        return false;
+                        return light3.IsConnected;
                     default:
                         return false;
                 }
@@ -452,18 +452,21 @@ namespace CA410
                             }
                             LightStatusText = ModeBase.GetLangStrEx("正在重连，请稍后...", "img_ReConnectingWait");
                             Isfinish = false;
-                            // Unlike SelectlightGun, this reconnect runs in the command's own
-                            // thread and blocks it until Init returns.
-                            bool res = Instance.CreateLightGun((LightGunEnum)SelectlightGun.Value, LightGunStatus);
-                            new System.Action(() =>
+                            // As in SelectlightGun, the reconnect runs on a worker thread, so the
+                            // command returns at once.
+                            Task.Run(() =>
                             {
-                                Connect = res;
-                                if (Connect)
-                                    LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
-                                else
-                                    LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
-                                Isfinish = true;
-                            }).Invoke();
+                                bool res = Instance.CreateLightGun((LightGunEnum)SelectlightGun.Value, LightGunStatus);
+                                new System.Action(() =>
+                                {
+                                    Connect = res;
+                                    if (Connect)
+                                        LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
+                                    else
+                                        LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
+                                    Isfinish = true;
+                                }).Invoke();
+                            });
                             return;
                         }
                         catch (Exception)
