@@ -1,4 +1,5 @@
 using CA410;
+using Common.ImageQuality.CommonData;
 using Common.ImageQuality.Enum;
 using CoreHelper.SerialPortProgram;
 using ProtocalLibComomon;
@@ -7,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -26,6 +28,29 @@ namespace Tests
 
         private static SerialProtHelper Helper(object driver) => Field<SerialProtHelper>(driver, "serialProtHelper");
 
+        /// <summary>
+        /// Runs act while the driver hears each reply of its meter as reply turns it (null: not at all).
+        /// </summary>
+        private static void Replying(object driver, Func<string, string> reply, Action act)
+        {
+            var helper = Helper(driver);
+            var heard = helper.RecvDataAction;
+            helper.RecvDataAction = data =>
+            {
+                var text = reply(Encoding.UTF8.GetString(data).TrimEnd('\r', '\n'));
+                if (text != null)
+                    heard(Encoding.UTF8.GetBytes(text + "\r\n"));
+            };
+            try
+            {
+                act();
+            }
+            finally
+            {
+                helper.RecvDataAction = heard;
+            }
+        }
+
         [Theory]
         [InlineData(LightGunEnum.CS2000)]
         [InlineData(LightGunEnum.PR740)]
@@ -36,6 +61,66 @@ namespace Tests
 
             Assert.True(common.LightGunCommand.Read(out var value));
             AssertMeasured(value, false);
+        }
+
+        [Fact]
+        public void AnInfiniteCS2000ReadingIsMeasuredAgain()
+        {
+            Select(LightGunEnum.CS2000);
+            var first = true;
+            Tuple<double, double, double> value = null;
+
+            // The first reading comes back out of range.
+            Replying(CS2000Common.Instance, reply =>
+            {
+                if (!first || reply.Split(',').Length != 4)
+                    return reply;
+                first = false;
+                return "OK00,Infinity,Infinity,Infinity";
+            }, () => Assert.True(common.LightGunCommand.Read(out value)));
+
+            AssertMeasured(value, false);
+        }
+
+        [Theory]
+        [InlineData(LightGunEnum.CS2000)]
+        [InlineData(LightGunEnum.PR740)]
+        public void ReadFailsInsteadOfHangingWhenTheMeterStopsAnswering(LightGunEnum gun)
+        {
+            Select(gun);
+            var config = ImageQualityConstConfigValue.Instance;
+            var retries = config.LightGunRetryTimes;
+            config.LightGunRetryTimes = 1;
+            try
+            {
+                Replying(common.LightGunCommand, reply => null, () =>
+                {
+                    var read = Task.Run(() => common.LightGunCommand.Read(out _));
+                    Assert.True(read.Wait(40000));
+                    Assert.False(read.Result);
+                });
+            }
+            finally
+            {
+                config.LightGunRetryTimes = retries;
+            }
+        }
+
+        [Fact]
+        public void PR740RepliesThatFailAreFailures()
+        {
+            // A driver that has not read yet.
+            var pr740 = (PR740Common)Activator.CreateInstance(typeof(PR740Common), true);
+            Assert.True(pr740.Init());
+            try
+            {
+                Replying(pr740, reply => reply.Contains(",") ? "0001" : reply, () => Assert.False(pr740.Read(out _)));
+                Replying(pr740, reply => "ERROR", () => Assert.False(pr740.SwitchHz(50)));
+            }
+            finally
+            {
+                pr740.Close();
+            }
         }
 
         [Fact]
@@ -77,7 +162,7 @@ namespace Tests
         [Theory]
         [InlineData(LightGunEnum.CS2000)]
         [InlineData(LightGunEnum.PR740)]
-        public void CloseLightGunDisconnectsAndClosesThePort(LightGunEnum gun)
+        public void CloseLightGunClosesThePortAndAReconnectHearsEachReplyOnce(LightGunEnum gun)
         {
             Select(gun);
             var driver = common.LightGunCommand;
@@ -87,6 +172,9 @@ namespace Tests
             Assert.Equal("未连接", common.LightStatusText);
             Assert.False(((ILingtGunable)driver).IsConnected);
             Assert.False(Helper(driver).SerialPort.IsOpen);
+
+            Select(gun);
+            Assert.Single(Helper(driver).RecvDataAction.GetInvocationList());
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Nova.SampleFrameWork.Utilities;
 using ProtocalLibComomon;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -63,6 +64,7 @@ namespace CA410
             ThreadNewUtils.Delay(1000, 20);
             SendCmdToByte(ColorimeterCmdType.ColorimeterCmd_DisConnect);
             ThreadNewUtils.Delay(1000, 20);
+            serialProtHelper.ClosePort();
             IsConnected = false;
             return true;
         }
@@ -137,13 +139,13 @@ namespace CA410
                             // Needs the status plus three numeric fields. With fewer fields the
                             // triple stays as it was and Read keeps waiting.
                             if (strValue.Length > 3)
-                                _collectValue = new Tuple<double, double, double>(double.Parse(strValue[1]), double.Parse(strValue[2]), double.Parse(strValue[3]));
+                                _collectValue = new Tuple<double, double, double>(double.Parse(strValue[1], CultureInfo.InvariantCulture), double.Parse(strValue[2], CultureInfo.InvariantCulture), double.Parse(strValue[3], CultureInfo.InvariantCulture));
                         }
                     }
                     break;
                 case ColorimeterCmdType.ColorimeterCmd_DisConnect:
                     {
-                        // The port is closed only when the disconnect reply arrives.
+                        // The port is closed when the disconnect reply arrives, and by Close in any case.
                         serialProtHelper.ClosePort();
                         IsConnected = false;
                     }
@@ -161,8 +163,8 @@ namespace CA410
             try
             {
                 if (IsConnected) return true;
-                // The handler is added on each call that gets past the connected check.
-                serialProtHelper.RecvDataAction += AnalyData;
+                // The handler is set on each call that gets past the connected check, never twice.
+                serialProtHelper.RecvDataAction = AnalyData;
                 var coms = SerialPort.GetPortNames();
                 if (coms == null || !coms.Any())
                 {
@@ -228,24 +230,29 @@ namespace CA410
         /// <returns></returns>
         public bool Read(out Tuple<double, double, double> returnValueFun)
         {
-            // -1 marks "no measure reply yet". The first wait loop only ends once AnalyData stores
-            // the wait time from an OK00 reply to the measure command.
-            _waitTime = -1;
-            _collectValue = new Tuple<double, double, double>(0, 0, 0);
-            returnValueFun = _collectValue;
+            returnValueFun = new Tuple<double, double, double>(0, 0, 0);
             try
             {
                 for (int i = 0; i < ImageQualityConstConfigValue.Instance.LightGunRetryTimes; i++)
                 {
+                    // -1 marks "no measure reply yet". The first wait loop ends once AnalyData stores
+                    // the wait time from an OK00 reply to the measure command, or after 1 s; the
+                    // second once the data is read, or 1 s after that wait time.
+                    _waitTime = -1;
+                    _collectValue = new Tuple<double, double, double>(0, 0, 0);
                     SendCmdToByte(ColorimeterCmdType.ColorimeterCmd_Measure);
+                    var deadline = DateTime.Now.AddSeconds(1);
                     do
                     {
                         ThreadNewUtils.Delay(100, 20);
-                    } while (_waitTime == -1);
+                    } while (_waitTime == -1 && DateTime.Now < deadline);
+                    deadline = DateTime.Now.AddSeconds(_waitTime + 1);
                     do
                     {
                         ThreadNewUtils.Delay(100, 20);
-                    } while (_collectValue.Item1 == 0 && _collectValue.Item2 == 0 && _collectValue.Item3 == 0);
+                    } while (_collectValue.Item1 == 0 && _collectValue.Item2 == 0 && _collectValue.Item3 == 0 && DateTime.Now < deadline);
+                    if (_collectValue.Item1 == 0 && _collectValue.Item2 == 0 && _collectValue.Item3 == 0)
+                        throw new TimeoutException("色度计未应答");
 
                     //色度计正常值不可能为无穷
                     if (!double.IsInfinity(_collectValue.Item1) &&

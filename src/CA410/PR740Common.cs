@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -81,7 +82,7 @@ namespace CA410
             var infos = StringUtils.Split(revString, ",");
             // The first comma-separated field is the reply code; 0 means success, and it stays -1
             // if it does not parse.
-            int.TryParse(infos[0], out code);
+            code = int.TryParse(infos[0], out var parsed) ? parsed : -1;
             // Each reply is read against whichever command was sent last, so a late reply to an
             // earlier command is interpreted as if it answered the newer one.
             switch (lastCmd)
@@ -107,7 +108,7 @@ namespace CA410
                         // Item3, so "0000,x,A,B,C" stores (A,B,C).
                         if (infos.Length < 5)
                             break;
-                        _collectValue = new Tuple<double, double, double>(double.Parse(infos[2]), double.Parse(infos[3]), double.Parse(infos[4]));
+                        _collectValue = new Tuple<double, double, double>(double.Parse(infos[2], CultureInfo.InvariantCulture), double.Parse(infos[3], CultureInfo.InvariantCulture), double.Parse(infos[4], CultureInfo.InvariantCulture));
                     }
                     break;
                 case PR740CmdType.E:
@@ -162,7 +163,7 @@ namespace CA410
                 if (IsConnected)
                     return true;
 
-                serialProtHelper.RecvDataAction += AnalyData;
+                serialProtHelper.RecvDataAction = AnalyData;
                 var portNames = SerialPort.GetPortNames();
                 if (portNames == null || !portNames.Any())
                 {
@@ -205,28 +206,29 @@ namespace CA410
 
         public bool Read(out Tuple<double, double, double> returnValueFun)
         {
-            IsSuccess = false;
             // Each attempt triggers a measurement with T1, polls P every 100 ms until a reply code
-            // of 0 or a disconnect, then requests D1.
+            // of 0, a disconnect or 30 s, then requests D1.
             for (int i = 0; i < ImageQualityConstConfigValue.Instance.LightGunRetryTimes; i++)
             {
+                IsSuccess = false;
 
                 SendCmdToByte(PR740CmdType.T);
                 ThreadNewUtils.Delay(100);
+                var deadline = DateTime.Now.AddSeconds(30);
                 do
                 {
                     // IsSuccess is only set by the P reply, so this loop waits for the instrument
                     // to report that the measurement is done.
                     SendCmdToByte(PR740CmdType.P);
                     ThreadNewUtils.Delay(100);
-                } while (!IsSuccess && IsConnected);
+                } while (!IsSuccess && IsConnected && DateTime.Now < deadline);
 
                 //读数
                 SendCmdToByte(PR740CmdType.D);
                 ThreadNewUtils.Delay(100);
-                if (_collectValue.Item1 != double.NaN
-                    && _collectValue.Item2 != double.NaN
-                    && _collectValue.Item3 != double.NaN
+                if (!double.IsNaN(_collectValue.Item1)
+                    && !double.IsNaN(_collectValue.Item2)
+                    && !double.IsNaN(_collectValue.Item3)
                     && !double.IsInfinity(_collectValue.Item1)
                     && !double.IsInfinity(_collectValue.Item2)
                     && !double.IsInfinity(_collectValue.Item3))
@@ -247,29 +249,30 @@ namespace CA410
 
         public bool ReadXYZ(out Tuple<double, double, double> returnValueFun)
         {
-            IsSuccess = false;
             for (int i = 0; i < ImageQualityConstConfigValue.Instance.LightGunRetryTimes; i++)
             {
+                IsSuccess = false;
 
-                // false selects T2 instead of T1.
+                // false selects T2 instead of T1, and D2 instead of D1.
                 var isXYZ = false;
                 SendCmdToByte(PR740CmdType.T, isXYZ);
+                var deadline = DateTime.Now.AddSeconds(30);
                 do
                 {
                     SendCmdToByte(PR740CmdType.P);
                     ThreadNewUtils.Delay(100);
                 }
-                while (!IsSuccess && IsConnected);
+                while (!IsSuccess && IsConnected && DateTime.Now < deadline);
 
 
                 //读数
-                SendCmdToByte(PR740CmdType.D);
+                SendCmdToByte(PR740CmdType.D, isXYZ);
 
                 ThreadNewUtils.Delay(100);
 
-                if (_collectValue.Item1 != double.NaN
-                    && _collectValue.Item2 != double.NaN
-                    && _collectValue.Item3 != double.NaN
+                if (!double.IsNaN(_collectValue.Item1)
+                    && !double.IsNaN(_collectValue.Item2)
+                    && !double.IsNaN(_collectValue.Item3)
                     && !double.IsInfinity(_collectValue.Item1)
                     && !double.IsInfinity(_collectValue.Item2)
                     && !double.IsInfinity(_collectValue.Item3))
@@ -383,6 +386,6 @@ namespace CA410
                 Close();
             }
         }
-        private Tuple<double, double, double> _collectValue;
+        private Tuple<double, double, double> _collectValue = new Tuple<double, double, double>(0, 0, 0);
     }
 }

@@ -128,7 +128,7 @@ namespace MeterStubs
 
     /// <summary>
     /// PHOTO starts remote mode, before which nothing is answered; the other commands end in LF.
-    /// Replies start with a code, 0000 for success.
+    /// Replies start with a code, 0000 for success. D1 reads Lv, x, y and D2 X, Y, Z.
     /// </summary>
     internal class PR740
     {
@@ -136,7 +136,6 @@ namespace MeterStubs
         private const int MeasureMilliseconds = 300;
 
         private bool remote;
-        private bool tristimulus;
         private Stopwatch measuring;
 
         public string Answer(string command)
@@ -154,16 +153,16 @@ namespace MeterStubs
                     return "0000,PR-740";
                 case "T1":
                 case "T2":
-                    tristimulus = command == "T2";
                     measuring = Stopwatch.StartNew();
                     return null;
                 case "P":
                     return measuring != null && measuring.ElapsedMilliseconds >= MeasureMilliseconds ? "0000" : Error;
                 case "D1":
+                case "D2":
                     var light = MeterLight.Read();
                     if (light == null)
                         return null;
-                    return tristimulus
+                    return command == "D2"
                         ? $"0000,0,{Program.Text(light.X)},{Program.Text(light.Y)},{Program.Text(light.Z)}"
                         : $"0000,0,{Program.Text(light.Lv)},{Program.Text(light.x)},{Program.Text(light.y)}";
                 case "A":
