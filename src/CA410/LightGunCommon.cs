@@ -356,17 +356,14 @@ namespace CA410
                     // The enum is taken from value.Value, so a null value throws on the worker
                     // thread.
                     bool res = Instance.CreateLightGun((LightGunEnum)value.Value, LightGunStatus);
-                    // Runs at once on this thread, as its own dispatcher's Invoke does under WPF (under
-                    // Mono that Invoke never returns).
-                    new System.Action(() =>
-                    {
-                        Connect = res;
-                        if (Connect)
-                            LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
-                        else
-                            LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
-                        Isfinish = true;
-                    }).Invoke();
+                    // Set on this thread, as its own dispatcher's Invoke would under WPF (under Mono
+                    // that Invoke never returns).
+                    Connect = res;
+                    if (Connect)
+                        LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
+                    else
+                        LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
+                    Isfinish = true;
                 });
                 // Raised straight away, before the connect has finished.
                 RaisePropertyChanged("SelectlightGun");
@@ -457,15 +454,12 @@ namespace CA410
                             Task.Run(() =>
                             {
                                 bool res = Instance.CreateLightGun((LightGunEnum)SelectlightGun.Value, LightGunStatus);
-                                new System.Action(() =>
-                                {
-                                    Connect = res;
-                                    if (Connect)
-                                        LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
-                                    else
-                                        LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
-                                    Isfinish = true;
-                                }).Invoke();
+                                Connect = res;
+                                if (Connect)
+                                    LightStatusText = ModeBase.GetLangStrEx("已连接", "img_Connected");
+                                else
+                                    LightStatusText = ModeBase.GetLangStrEx("连接失败，请重连", "img_ConnFailedPlsReconn");
+                                Isfinish = true;
                             });
                             return;
                         }
