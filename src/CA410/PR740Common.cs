@@ -253,9 +253,8 @@ namespace CA410
             {
                 IsSuccess = false;
 
-                // false selects T2 instead of T1, and D2 instead of D1.
-                var isXYZ = false;
-                SendCmdToByte(PR740CmdType.T, isXYZ);
+                // isBright false selects T2 instead of T1, and D2 instead of D1.
+                SendCmdToByte(PR740CmdType.T, isBright: false);
                 var deadline = DateTime.Now.AddSeconds(30);
                 do
                 {
@@ -266,7 +265,7 @@ namespace CA410
 
 
                 //读数
-                SendCmdToByte(PR740CmdType.D, isXYZ);
+                SendCmdToByte(PR740CmdType.D, isBright: false);
 
                 ThreadNewUtils.Delay(100);
 
