@@ -83,7 +83,7 @@ namespace LightGun
             objCa.put_BrightnessUnit(BrightUnit);
             err = objCa.get_SingleProbe(ref objProbe);
             objCa200.get_Cas(ref objCas);
-            objCas.put_ChannelNO(Convert.ToInt32(1));
+            objCas.put_ChannelNO(1);
             objCa.put_DisplayMode(0);
             int iZeroCalStatus = 0;
             objProbe.get_ZeroCalStatus(ref iZeroCalStatus);
